@@ -15,6 +15,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
+using OS1;
 
 internal sealed class Os1Updater : MarshalByRefObject, IDisposable {
     internal const int MaximumPackageSize = 100 * 1024 * 1024;

@@ -30,7 +30,7 @@ internal sealed class SetupSpeech : IDisposable
         this.listenLimit.Tick += delegate { FinishListening("setupRetry", RetryFor(listenKind)); };
     }
 
-    static RecognizerInfo GermanRecognizer()
+    internal static RecognizerInfo GermanRecognizer()
     {
         try { foreach (RecognizerInfo item in SpeechRecognitionEngine.InstalledRecognizers()) if (item.Culture.TwoLetterISOLanguageName == "de") return item; }
         catch (Exception) { }
@@ -200,7 +200,7 @@ internal sealed class SetupSpeech : IDisposable
         catch (Exception error) { FinishListening("setupListenError", MicrophoneError(error)); }
     }
 
-    static string MicrophoneError(Exception error)
+    internal static string MicrophoneError(Exception error)
     {
         for (Exception item = error; item != null; item = item.InnerException)
             if (item is UnauthorizedAccessException || item.HResult == unchecked((int)0x80070005))
