@@ -15,7 +15,13 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 
 internal sealed class LiveBridge : IDisposable {
-    private const string Endpoint = "https://api.openai.com/v1/live/sessions";
+    /// <summary>
+    /// The OpenAI API base, read once from OPENAI_BASE_URL; its WebSocket form takes ws/wss for
+    /// http/https.
+    /// </summary>
+    internal static readonly string ApiBase = (Environment.GetEnvironmentVariable("OPENAI_BASE_URL") ?? "https://api.openai.com/v1").TrimEnd('/');
+    internal static readonly string SocketBase = System.Text.RegularExpressions.Regex.Replace(ApiBase, "^http", "ws");
+    private static readonly string Endpoint = ApiBase + "/live/sessions";
     private const string RegistryPath = @"Software\OS1";
     private sealed class Call {
         internal string Id;
@@ -810,7 +816,7 @@ internal sealed class LiveBridge : IDisposable {
         using (var lifecycle = new CancellationTokenSource(TimeSpan.FromSeconds(6)))
         using (var socket = new ClientWebSocket()) {
             socket.Options.SetRequestHeader("Authorization", "Bearer " + key);
-            var endpoint = new Uri("wss://api.openai.com/v1/live/sessions/" + Uri.EscapeDataString(session) + "/attach");
+            var endpoint = new Uri(SocketBase + "/live/sessions/" + Uri.EscapeDataString(session) + "/attach");
             await socket.ConnectAsync(endpoint, lifecycle.Token).ConfigureAwait(false);
             var close = Encoding.UTF8.GetBytes("{\"type\":\"session.close\"}");
             await socket.SendAsync(new ArraySegment<byte>(close), WebSocketMessageType.Text, true, lifecycle.Token).ConfigureAwait(false);

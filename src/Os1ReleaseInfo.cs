@@ -4,7 +4,10 @@ static class Os1ReleaseInfo
     /// Version of this release.
     /// </summary>
     internal const string Version = "1.3.0";
-    internal const string ManifestUrl = "https://updates.os1.example/updates/stable.json";
+    /// <summary>
+    /// OS1_MANIFEST_URL replaces the release manifest URL, which is also the fleet API's base.
+    /// </summary>
+    internal static readonly string ManifestUrl = System.Environment.GetEnvironmentVariable("OS1_MANIFEST_URL") ?? "https://updates.os1.example/updates/stable.json";
     /// <summary>
     /// RSA public key used to verify update signatures. Replacing it means updates signed with the
     /// old key will no longer verify.

@@ -595,7 +595,7 @@ internal sealed class SetupVoice : IDisposable {
             ServicePointManager.SecurityProtocol |=
                 SecurityProtocolType.Tls12;
             socket.Options.SetRequestHeader("Authorization", "Bearer " + key);
-            return socket.ConnectAsync(new Uri("wss://api.openai.com/v1/live/sessions"), token);
+            return socket.ConnectAsync(new Uri(LiveBridge.SocketBase + "/live/sessions"), token);
         }
         public Task SendAsync(string json, CancellationToken token) {
             return socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(json)),

@@ -207,7 +207,7 @@ namespace OS1
 
         private static async Task<System.Net.Http.HttpResponseMessage> SendAsync(System.Net.Http.HttpClient client, string path, Dictionary<string, object> body, string secret, CancellationToken token)
         {
-            var uri = new Uri(new Uri("https://updates.example/updates/stable.json"), path);
+            var uri = new Uri(new Uri(Os1ReleaseInfo.ManifestUrl), path);
             if (uri.Scheme != "https") throw new InvalidDataException("Fleet API requires HTTPS.");
             using (var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, uri))
             {
