@@ -647,8 +647,7 @@ internal sealed class SetupVoice : IDisposable {
         internal string Text { get {
             if (!Welcome)
                 return Cacheable ? Scripts[Kind] : string.Format(Confirmation, Name);
-            string template =
-                "Hallo. Da bin ich. Ich heiße [Name]. Schön, dich kennenzulernen.";
+            string template = Os1Personality.SetupWelcome;
             return template.Replace("[Name]",
                 SelfNaming ? "[Name]" : AssistantName);
         } }
