@@ -72,6 +72,8 @@ sealed class FakeClip : SetupVoice.IConnection
     {
         byte[] pcm = new byte[24000];
         for (int i = 0; i < pcm.Length / 2; i++) BitConverter.GetBytes((short)(loudness * Math.Sin(i * 0.1))).CopyTo(pcm, i * 2);
+        // A quiet clip still has one audible click, so the recording ends without waiting for its limit.
+        if (loudness < 180) BitConverter.GetBytes((short)200).CopyTo(pcm, 0);
         events.Add(Json.Serialize(new { type = "session.output_audio.delta", delta = Convert.ToBase64String(pcm) }));
         events.Add(Json.Serialize(new { type = "session.output_transcript.delta", delta = text }));
     }
