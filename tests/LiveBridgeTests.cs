@@ -59,7 +59,7 @@ sealed class Bridge : IDisposable
         Posts.Take("liveEnded:" + id);
     }
 
-    internal IDictionary<string, object> Companion_(string request)
+    internal IDictionary<string, object> CompanionRequest(string request)
     {
         Send("companionRequest:" + request);
         return (IDictionary<string, object>)Json.DeserializeObject(Posts.Take("companionState:").Substring(15));
@@ -68,9 +68,9 @@ sealed class Bridge : IDisposable
     /// <summary>Creates a profile that keeps history and facts; returns its id and generation.</summary>
     internal Tuple<string, int> Profile()
     {
-        var state = (IDictionary<string, object>)Companion_("{\"id\":\"c1\",\"action\":\"create\",\"displayName\":\"Anna\"}")["state"];
+        var state = (IDictionary<string, object>)CompanionRequest("{\"id\":\"c1\",\"action\":\"create\",\"displayName\":\"Anna\"}")["state"];
         string id = (string)state["profileId"];
-        state = (IDictionary<string, object>)Companion_("{\"id\":\"c2\",\"action\":\"preferences\",\"profileId\":\"" + id +
+        state = (IDictionary<string, object>)CompanionRequest("{\"id\":\"c2\",\"action\":\"preferences\",\"profileId\":\"" + id +
             "\",\"generation\":1,\"keepHistory\":true,\"rememberFacts\":true,\"familiarity\":\"familiar\"}")["state"];
         return Tuple.Create(id, (int)state["generation"]);
     }
@@ -177,7 +177,7 @@ public class LiveBridgeTests
             var profile = bridge.Profile();
             string id = profile.Item1;
             Func<string, int, string, IDictionary<string, object>> change = (action, generation, fields) =>
-                bridge.Companion_("{\"id\":\"r\",\"action\":\"" + action + "\",\"profileId\":\"" + id + "\",\"generation\":" + generation + fields + "}");
+                bridge.CompanionRequest("{\"id\":\"r\",\"action\":\"" + action + "\",\"profileId\":\"" + id + "\",\"generation\":" + generation + fields + "}");
             Func<IDictionary<string, object>, IDictionary<string, object>> state = reply => (IDictionary<string, object>)reply["state"];
             var saved = change("save", 2, ",\"entryId\":\"\",\"kind\":\"preference\",\"text\":\"mag Tee\",\"status\":\"open\"");
             Assert.Equal(true, saved["ok"]);
@@ -197,7 +197,7 @@ public class LiveBridgeTests
             Assert.Equal(7, state(stale)["generation"]);
             Assert.StartsWith("Der Stand hat sich geändert", (string)stale["message"]);
             Assert.Equal(false, change("save", 7, ",\"entryId\":\"\",\"kind\":\"mood\",\"text\":\"x\",\"status\":\"open\"")["ok"]);
-            Assert.Single((object[])state(bridge.Companion_("{\"id\":\"p\",\"action\":\"profiles\"}"))["profiles"]);
+            Assert.Single((object[])state(bridge.CompanionRequest("{\"id\":\"p\",\"action\":\"profiles\"}"))["profiles"]);
         }
     }
 

@@ -135,8 +135,8 @@ public class StorageTests
         Assert.Equal(new[] { "Eintrag20", "Eintrag10", "Eintrag9", "Eintrag8", "Eintrag7", "Eintrag6", "Eintrag5", "Eintrag4" }, selected);
         Assert.Equal(3, context["omittedCount"]);
         Assert.Equal("familiar", context["familiarity"]);
-        var long_ = Enumerable.Range(1, 10).Select(i => Entry(i, new string('x', 480))).ToList();
-        string capped = Os1CompanionContext.BuildContext("intimate", long_, now);
+        var longEntries = Enumerable.Range(1, 10).Select(i => Entry(i, new string('x', 480))).ToList();
+        string capped = Os1CompanionContext.BuildContext("intimate", longEntries, now);
         context = (IDictionary<string, object>)new JavaScriptSerializer().DeserializeObject(capped);
         Assert.True(capped.Length <= Os1CompanionContext.MaximumCharacters);
         Assert.Equal(10 - ((object[])context["entries"]).Length, context["omittedCount"]);
