@@ -239,8 +239,10 @@ namespace System.Speech.Recognition
                     while (!cancelled && audio.Read(buffer, 0, buffer.Length) > 0) { }
                 }
                 string line = null;
+                // A stream closed rather than completed ends the recognition: nothing more is heard.
+                bool closed = audio != null && !audio.CanRead;
                 Stopwatch waited = Stopwatch.StartNew();
-                while (!cancelled && (line = NextLine()) == null &&
+                while (!cancelled && !closed && (line = NextLine()) == null &&
                        (InitialSilenceTimeout <= TimeSpan.Zero || waited.Elapsed < InitialSilenceTimeout))
                     Thread.Sleep(50);
                 completed = new RecognizeCompletedEventArgs(line == null || cancelled ? null : Recognize(line), null, cancelled, line == null && !cancelled);
