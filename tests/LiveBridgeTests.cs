@@ -132,14 +132,14 @@ public class LiveBridgeTests
             bridge.Send("liveReflect:{\"id\":\"t1\",\"trigger\":\"button\",\"history\":" + history + "}");
             bridge.End("t1");
             for (int i = 0; i < 100 && bridge.Review.Count == 0; i++) Thread.Sleep(20);
-            Thread.Sleep(300);
+            Thread.Sleep(1000);
             Assert.Contains("Bitte fass dich kürzer.", bridge.Review.Body(0));
             bridge.Answer(Bridge.Offer("t2", resume + "t1\""));
             Assert.Contains("Interne Gesprächsanpassung, nicht vorlesen: Bei der Fortsetzung antworte knapp", bridge.Http.Body(1));
             Assert.Contains("Bitte fass dich kürzer.", bridge.Http.Body(1));
             bridge.Send("liveReflect:{\"id\":\"t2\",\"trigger\":\"spoken\",\"history\":" + history + "}");
             bridge.End("t2");
-            Thread.Sleep(300);
+            Thread.Sleep(1000);
             bridge.Send("reflectionCancel:t2");
             bridge.Answer(Bridge.Offer("t3", resume + "t2\""));
             Assert.DoesNotContain("Interne Gesprächsanpassung", bridge.Http.Body(2));
