@@ -107,7 +107,7 @@ namespace System.Speech.Recognition
         public void Append(GrammarBuilder builder, int minRepeat, int maxRepeat) { Add(builder.Match, minRepeat, maxRepeat); }
         public void AppendDictation() { Add(Dictation, 1, 1); }
 
-        void Add(Func<string[], int, IEnumerable<Fit>> match, int min, int max) { parts.Add(new Part { Match = match, Min = min, Max = max }); }
+        internal void Add(Func<string[], int, IEnumerable<Fit>> match, int min, int max) { parts.Add(new Part { Match = match, Min = min, Max = max }); }
 
         static IEnumerable<Fit> Any(Choices choices, string[] words, int at)
         {
@@ -311,17 +311,14 @@ namespace System.Speech.Recognition.SrgsGrammar
 
     public class SrgsRule : SrgsElement
     {
-        readonly SrgsElement[] elements;
-        public SrgsRule(string id, params SrgsElement[] elements) { Id = id; this.elements = elements; }
-        public string Id { get; private set; }
-        internal override IEnumerable<System.Speech.Recognition.Fit> Match(string[] words, int at) { return Sequence(0, words, new System.Speech.Recognition.Fit { End = at }); }
-
-        IEnumerable<System.Speech.Recognition.Fit> Sequence(int index, string[] words, System.Speech.Recognition.Fit sofar)
+        readonly System.Speech.Recognition.GrammarBuilder sequence = new System.Speech.Recognition.GrammarBuilder();
+        public SrgsRule(string id, params SrgsElement[] elements)
         {
-            if (index == elements.Length) { yield return sofar; yield break; }
-            foreach (var fit in elements[index].Match(words, sofar.End))
-                foreach (var rest in Sequence(index + 1, words, Join(sofar, fit))) yield return rest;
+            Id = id;
+            foreach (SrgsElement element in elements) sequence.Add(element.Match, 1, 1);
         }
+        public string Id { get; private set; }
+        internal override IEnumerable<System.Speech.Recognition.Fit> Match(string[] words, int at) { return sequence.Match(words, at); }
     }
 
     public class SrgsDocument
