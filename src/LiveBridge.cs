@@ -95,7 +95,9 @@ internal sealed class LiveBridge : IDisposable {
         this.reflection = reflection;
         this.memory = memory;
         this.companion = companion;
-        setupVoice = new SetupVoice(post, identity);
+        // SetupVoice posts from thread-pool continuations, and the page takes posts on the UI thread
+        // only, so they are queued to the owner's thread in the order they are made.
+        setupVoice = new SetupVoice(owner == null ? post : message => owner.BeginInvoke(post, message), identity);
         this.closeRemote = closeRemote;
         ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
         http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(22), MaxResponseContentBufferSize = 300000 };

@@ -3,7 +3,8 @@
 // an empty panel. Navigate serves the page through WebResourceRequested like the browser would and
 // prints what was served; afterwards every line read from standard input is one message from the
 // page, and a line "permission:microphone" is the page asking for the microphone. End of input
-// closes the window. Messages the program posts to the page are written to standard output.
+// closes the window. Messages the program posts to the page are written to standard output. Like
+// WebView2, the CoreWebView2 members refuse calls from any thread but the one that created the control.
 using System;
 using System.Drawing;
 using System.IO;
@@ -122,17 +123,25 @@ namespace Microsoft.Web.WebView2.Core
     public class CoreWebView2
     {
         readonly Control host;
+        readonly Thread creator = Thread.CurrentThread;
+        CoreWebView2Settings settings;
+        CoreWebView2Profile profile;
         string page;
 
         internal CoreWebView2(Control host)
         {
             this.host = host;
-            Settings = new CoreWebView2Settings();
-            Profile = new CoreWebView2Profile();
+            settings = new CoreWebView2Settings();
+            profile = new CoreWebView2Profile();
         }
 
-        public CoreWebView2Settings Settings { get; private set; }
-        public CoreWebView2Profile Profile { get; private set; }
+        void OnCreatorThread()
+        {
+            if (Thread.CurrentThread != creator) throw new InvalidOperationException("CoreWebView2 can only be accessed from the UI thread.");
+        }
+
+        public CoreWebView2Settings Settings { get { OnCreatorThread(); return settings; } }
+        public CoreWebView2Profile Profile { get { OnCreatorThread(); return profile; } }
         public event EventHandler<CoreWebView2WebResourceRequestedEventArgs> WebResourceRequested;
         public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
         public event EventHandler<CoreWebView2NavigationStartingEventArgs> FrameNavigationStarting;
@@ -141,18 +150,24 @@ namespace Microsoft.Web.WebView2.Core
         public event EventHandler<CoreWebView2WebMessageReceivedEventArgs> WebMessageReceived;
 
         // Every request is routed through WebResourceRequested, as the "*" filter asks for.
-        public void AddWebResourceRequestedFilter(string uri, CoreWebView2WebResourceContext context) { }
+        public void AddWebResourceRequestedFilter(string uri, CoreWebView2WebResourceContext context) { OnCreatorThread(); }
 
         // No script runs here: the lines on standard input are what the page's scripts would post.
         public Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript)
         {
+            OnCreatorThread();
             return Task.FromResult("");
         }
 
-        public void PostWebMessageAsString(string webMessageAsString) { Console.Out.WriteLine(webMessageAsString); }
+        public void PostWebMessageAsString(string webMessageAsString)
+        {
+            OnCreatorThread();
+            Console.Out.WriteLine(webMessageAsString);
+        }
 
         public void Navigate(string uri)
         {
+            OnCreatorThread();
             var starting = new CoreWebView2NavigationStartingEventArgs { Uri = uri };
             if (NavigationStarting != null) NavigationStarting(this, starting);
             if (starting.Cancel) { Console.Out.WriteLine("webview: navigation to " + uri + " cancelled"); return; }

@@ -21,7 +21,8 @@ sealed class Bridge : IDisposable
     internal readonly LiveBridge Live;
     int sessions;
 
-    internal Bridge(string issue = "none", string approach = "continue", string brevity = "normal")
+    /// <param name="owner">The window's place: posts that come off its thread are marked "offUiThread:".</param>
+    internal Bridge(string issue = "none", string approach = "continue", string brevity = "normal", System.Windows.Forms.Control owner = null)
     {
         Keys.Capture("sk-test");
         Identity = new Os1Identity(Scratch["identity.json"]);
@@ -31,7 +32,8 @@ sealed class Bridge : IDisposable
         Http = new FakeHttp((request, body) => FakeHttp.Json("{\"session\":{\"id\":\"sess_" + Interlocked.Increment(ref sessions) +
             "\"},\"transport\":{\"type\":\"webrtc\",\"sdp\":\"v=0\\r\\nm=audio 9 UDP/TLS/RTP/SAVPF 111\\r\\na=sendrecv\\r\\n\"}}"));
         Review = new FakeHttp((request, body) => FakeHttp.Json(ReviewTests.Reply(Json.Serialize(new { issue, approach, brevity }))));
-        Live = new LiveBridge(null, Posts.Add, Http, (session, key) => { lock (Closed) Closed.Add(session); return Task.FromResult(true); },
+        Action<string> post = message => Posts.Add(owner != null && owner.InvokeRequired ? "offUiThread:" + message : message);
+        Live = new LiveBridge(owner, post, Http, (session, key) => { lock (Closed) Closed.Add(session); return Task.FromResult(true); },
             Identity, new ConversationReflection(Review), Memory, Companion);
     }
 

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -85,22 +86,26 @@ sealed class FakeClip : SetupVoice.IConnection
 public class VoiceTests
 {
     [Fact]
-    public void PromptIsRenderedAsWavAndCached()
+    public void PromptIsRenderedAsWavPostedOnTheUiThreadAndCached()
     {
-        var posts = new Posts();
         var clip = new FakeClip(waitForCue: true);
-        var voice = new SetupVoice(posts.Add, () => clip);
-        int opened = FakeClip.Opened;
-        Assert.True(voice.Handle("voiceRead:1:voice", "sk-test"));
-        string audio = posts.Take("voiceAudio:1:", 30000).Substring(13);
-        byte[] wave = Convert.FromBase64String(audio);
-        Assert.Equal("RIFF", Encoding.ASCII.GetString(wave, 0, 4));
-        Assert.Equal(24000, BitConverter.ToInt32(wave, 24));
-        Assert.Contains("«Welche Stimme möchtest du hören?", string.Join("\n", clip.Sent));
-        Assert.True(voice.Handle("voiceRead:2:voice", null));
-        Assert.Equal("voiceAudio:2:" + audio, posts.Take("voiceAudio:2:"));
-        Assert.Equal(opened + 1, FakeClip.Opened);
-        voice.Dispose();
+        using (var bridge = Ui.Run(() => new Bridge(owner: Ui.Control)))
+        {
+            // LiveBridge makes SetupVoice as the window does; only its connection is the fake model.
+            const BindingFlags Field = BindingFlags.NonPublic | BindingFlags.Instance;
+            object voice = typeof(LiveBridge).GetField("setupVoice", Field).GetValue(bridge.Live);
+            typeof(SetupVoice).GetField("makeConnection", Field).SetValue(voice, (Func<SetupVoice.IConnection>)(() => clip));
+            int opened = FakeClip.Opened;
+            Ui.Run(() => bridge.Send("voiceRead:1:voice"));
+            string audio = bridge.Posts.Take("voiceAudio:1:", 30000).Substring(13);
+            byte[] wave = Convert.FromBase64String(audio);
+            Assert.Equal("RIFF", Encoding.ASCII.GetString(wave, 0, 4));
+            Assert.Equal(24000, BitConverter.ToInt32(wave, 24));
+            Assert.Contains("«Welche Stimme möchtest du hören?", string.Join("\n", clip.Sent));
+            Ui.Run(() => bridge.Send("voiceRead:2:voice"));
+            Assert.Equal("voiceAudio:2:" + audio, bridge.Posts.Take("voiceAudio:2:"));
+            Assert.Equal(opened + 1, FakeClip.Opened);
+        }
     }
 
     [Fact]
