@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -84,8 +85,9 @@ internal sealed class SetupVoice : IDisposable {
         Action<string> post, Func<IConnection> makeConnection, Func<byte[]> readCue)
         : this(post, makeConnection, readCue, new Os1Identity()) { }
 
-    private readonly Dictionary<string, string> cache =
-        new Dictionary<string, string>();
+    // Renders finish on pool threads while the page's requests read the cache on the caller thread.
+    private readonly ConcurrentDictionary<string, string> cache =
+        new ConcurrentDictionary<string, string>();
     private Task tail = Task.FromResult(0);
     internal SetupVoice(Action<string> post, Func<IConnection> makeConnection,
                         Func<byte[]> readCue, Os1Identity identity) {
