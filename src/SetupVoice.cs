@@ -25,6 +25,8 @@ internal sealed class SetupVoice : IDisposable {
     private readonly Os1Identity identity;
     private readonly Lazy<byte[]> startCue;
     private CancellationTokenSource current;
+    // Guards current, so Stop never cancels a token that a finishing render has already disposed.
+    private readonly object gate = new object();
     private bool disposed;
     private static readonly Dictionary<string, string> Scripts =
         new Dictionary<string, string> {
@@ -224,8 +226,10 @@ internal sealed class SetupVoice : IDisposable {
         } finally {
             // Clear only our own token, so a newer request that has already replaced current is
             // not cleared by this one finishing.
-            if (current == request) current = null;
-            request.Dispose();
+            lock (gate) {
+                if (current == request) current = null;
+                request.Dispose();
+            }
         }
     }
 
@@ -271,15 +275,19 @@ internal sealed class SetupVoice : IDisposable {
             cache[CacheKey(cue)] = audio;
             return cue.AssistantName;
         } finally {
-            if (current == request) current = null;
-            request.Dispose();
+            lock (gate) {
+                if (current == request) current = null;
+                request.Dispose();
+            }
         }
     }
 
     private void Stop() {
-        CancellationTokenSource token = current;
-        current = null;
-        if (token != null) token.Cancel();
+        lock (gate) {
+            CancellationTokenSource token = current;
+            current = null;
+            if (token != null) token.Cancel();
+        }
     }
 
     /// <summary>Cancels playback, refuses further requests and returns
