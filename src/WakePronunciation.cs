@@ -100,10 +100,12 @@ static class WakePronunciation
                 cancellation.ThrowIfCancellationRequested();
                 synthesizer.SpeakAsync(new Prompt(name));
                 // Index 0 means the speech finished. Any other index means cancellation came
-                // first.
+                // first; the cancelled prompt still raises SpeakCompleted, which is awaited before
+                // the handle it sets is disposed.
                 if (WaitHandle.WaitAny(new WaitHandle[] { finished, cancellation.WaitHandle }) != 0)
                 {
                     synthesizer.SpeakAsyncCancelAll();
+                    finished.WaitOne();
                     return null;
                 }
                 if (failed || cancellation.IsCancellationRequested) return null;
