@@ -67,9 +67,9 @@ internal sealed class SetupWindow : Form {
         updatePanel.Controls.Add(updateLabel);
         updatePanel.Controls.Add(retryUpdate);
         Controls.Add(updatePanel);
-        // BringToFront keeps the top-docked banner ahead of the fill-docked web view, so the view
-        // takes only the space left below it.
-        updatePanel.BringToFront();
+        // Docking runs from the back of the z-order, so SendToBack lays out the top-docked banner
+        // before the fill-docked web view, which takes only the space left below it.
+        updatePanel.SendToBack();
         updateTimer.Interval = 500;
         updateTimer.Tick += delegate { PollUpdateNotice(); };
         if (updateController != null) {
