@@ -1,18 +1,4 @@
 using System;
-using System.Security.Cryptography;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Runtime.CompilerServices;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-using Microsoft.Win32;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
-using SpeechRecognitionEngine = System.Speech.Recognition.SpeechRecognitionEngine;
-using DictationGrammar = System.Speech.Recognition.DictationGrammar;
-using RecognitionResult = System.Speech.Recognition.RecognitionResult;
-using SpeechSynthesizer = System.Speech.Synthesis.SpeechSynthesizer;
-using VoiceGender = System.Speech.Synthesis.VoiceGender;
 
 internal static class Os1Personality
 {

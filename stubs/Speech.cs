@@ -332,8 +332,6 @@ namespace System.Speech.Recognition.SrgsGrammar
 
 namespace System.Speech.Synthesis
 {
-    public enum VoiceGender { NotSet, Male, Female, Neutral }
-
     public class VoiceInfo
     {
         public string Name { get; private set; }
