@@ -21,8 +21,8 @@ internal sealed class Os1Updater : MarshalByRefObject, IDisposable {
     internal const int MaximumPackageSize = 100 * 1024 * 1024;
     private const int MaximumManifestSize = 64 * 1024;
     private static readonly string StableManifestUrl = Os1ReleaseInfo.ManifestUrl;
-    private const string CurrentVersion = "1.3.0";
-    private const string ReleasePublicKey = "<RSAKeyValue><Modulus>wVgtX5nxBC4H/1a9cj7lkXKUXdpjyEKog4FNoMea3ggCb/T2A4F+I/B5i9okAKO2PZbHpfIHeZj6Ci58CLq2BBEO86gVhYjQ2cyZDsZLHRrcpV+cdC5WsPHGB2pAESjrfbKTaHX3ZZgoaTylmuPXHD75TKu2i6QyEJ9I0EbTNUxCZ5vZpp23wLoaVsbR90uKh35Bu5/RUZcDSFRyXXSWCFjSphC/0yHU4SNC+3eGbd7p1Ny9YvkbfTXt6pGFgnf0Rjl8RcVYMSoVYT7xXcGg27xy6RTfGZ4NudwsAbizx/+Jb/90bHiZFk5CTE5tIkK4E9aE3Y64nbN39QuXd8s/Qf3qbf+xbVrJzj4WseJazhxXpkd7C83XZObBG/ifKnNAPen1GzE3rCzz1I36KdyvJFHE5f+ft1OnWFP+82tgPrBk+BKOyAaCeu1+Uw2Yj0vxjlrATzEzT3HqYNf+uluPg0KugeXLxWVXgO99ZURRlvf31NsfZvhAmbEPFAkdQ1K5</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+    private const string CurrentVersion = Os1ReleaseInfo.Version;
+    private const string ReleasePublicKey = Os1ReleaseInfo.PublicKeyXml;
     private readonly string originalPath;
     private readonly string helperPath;
     private readonly CancellationTokenSource cancellation = new CancellationTokenSource();

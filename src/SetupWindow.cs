@@ -28,7 +28,7 @@ internal sealed class SetupWindow : Form {
     private Stopwatch updateCountdown;
 
     internal SetupWindow() {
-        Text = "OS1 · 1.3.0";
+        Text = "OS1 · " + Os1ReleaseInfo.Version;
         Icon = System.Drawing.Icon.ExtractAssociatedIcon(Application.ExecutablePath);
         StartPosition = FormStartPosition.CenterScreen;
         var work = Screen.FromPoint(System.Windows.Forms.Cursor.Position).WorkingArea;

@@ -103,7 +103,7 @@ namespace OS1
             if (string.IsNullOrEmpty(identity.Token)) AdoptIdentity(LoadIdentity(statePath, true));
             if (!registered)
             {
-                var register = BaseBody(identity.InstallationId, runId, "1.3.0", startedAt);
+                var register = BaseBody(identity.InstallationId, runId, Os1ReleaseInfo.Version, startedAt);
                 using (var response = await SendAsync(http, "/api/client/register", register, identity.Token, token).ConfigureAwait(false))
                 {
                     if (response.StatusCode == HttpStatusCode.Conflict)
@@ -134,7 +134,7 @@ namespace OS1
                     registrationConflicts = 0;
                 }
             }
-            var body = BaseBody(identity.InstallationId, runId, "1.3.0", startedAt);
+            var body = BaseBody(identity.InstallationId, runId, Os1ReleaseInfo.Version, startedAt);
             var notice = updater == null ? null : updater.GetNotice();
             AddStatus(body, notice);
             using (var response = await SendAsync(http, "/api/client/heartbeat", body, identity.Token, token).ConfigureAwait(false))
@@ -388,7 +388,7 @@ namespace OS1
             {
                 try
                 {
-                    var body = BaseBody(identity.InstallationId, runId, "1.3.0", startedAt);
+                    var body = BaseBody(identity.InstallationId, runId, Os1ReleaseInfo.Version, startedAt);
                     AddStatus(body, updater == null ? null : updater.GetNotice()); body["status"] = "offline";
                     using (var shutdown = new CancellationTokenSource(TimeSpan.FromSeconds(2)))
                     using (var response = SendAsync(http, "/api/client/heartbeat", body, identity.Token, shutdown.Token).GetAwaiter().GetResult()) { }
