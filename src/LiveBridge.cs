@@ -701,7 +701,7 @@ internal sealed class LiveBridge : IDisposable {
                     : Os1Personality.Opening(alreadyGreeted, afterSetup));
             var configuration = opening;
             var context = new { requestedName = name, selectedName = call.AssistantName,
-                nameOrigin = new { nameSource = nameCatalogue ? "Namenssammlung" : "freie Modellwahl", candidateCount = nameCatalogue ? Os1NameCatalog.CountFor(voice) : 0, catalogRevision = nameCatalogue ? "ssa-2000-2020-2048-v1" : null },
+                nameOrigin = new { nameSource = nameCatalogue ? "Namenssammlung" : "freie Modellwahl", candidateCount = nameCatalogue ? Os1NameCatalog.CountFor(voice) : 0, catalogRevision = nameCatalogue ? Os1NameCatalog.Version : null },
                 interactionStyle = style == "listen" ? "Erst einmal zuhören" : "Gemeinsam nachdenken" };
             var initialItems = new List<object> { new { role = "user", content = new[] { new { type = "input_text", text = json.Serialize(context) } } } };
             if (call.Profile != null) {

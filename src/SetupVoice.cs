@@ -384,7 +384,7 @@ internal sealed class SetupVoice : IDisposable {
             string data = new JavaScriptSerializer().Serialize(new
             {
                 requestedGender = voice == "nuri" ? "weiblich" : "männlich",
-                catalog = "ssa-2000-2020-2048-v1",
+                catalog = Os1NameCatalog.Version,
                 names = Os1NameCatalog.CountFor(voice),
                 candidates = Os1NameCatalog.CandidatesFor(voice),
                 previousName = cue.PreviousName
