@@ -131,7 +131,7 @@ internal sealed class ConversationReflection : IDisposable
         snapshot = null;
         // At most 24 turns, each non-empty and up to 2000 characters, with a total of 16000
         // characters; any breach drops the review rather than trimming the history.
-        if (history == null || history.Count == 0 || history.Count > 24) return false;
+        if (history == null || history.Count == 0 || history.Count > Os1ConversationMemory.MaximumTurns) return false;
         var list = new List<object>();
         int total = 0;
         foreach (var turn in history)
@@ -139,12 +139,12 @@ internal sealed class ConversationReflection : IDisposable
             if (turn == null) return false;
             string role = turn.Role, text = turn.Text;
             if ((role != "user" && role != "assistant") || string.IsNullOrWhiteSpace(text) ||
-                text.Length > 2000) return false;
+                text.Length > Os1ConversationMemory.MaximumTurnCharacters) return false;
             // Line breaks and tabs are allowed; any other control character rejects the whole
             // snapshot instead of being stripped.
             foreach (char c in text) if (char.IsControl(c) && c != '\n' && c != '\r' && c != '\t') return false;
             total += text.Length;
-            if (total > 16000) return false;
+            if (total > Os1ConversationMemory.MaximumTotalCharacters) return false;
             list.Add(new { role = role, text = text });
         }
         snapshot = list;

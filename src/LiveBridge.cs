@@ -294,16 +294,16 @@ internal sealed class LiveBridge : IDisposable {
         var items = raw as object[];
         // Limits are 24 turns, 2000 characters per turn and 16000 characters in total; for example
         // 10 turns of 1700 characters fail at the tenth turn, when the total reaches 17000.
-        if (items == null || items.Length > 24) return false;
+        if (items == null || items.Length > Os1ConversationMemory.MaximumTurns) return false;
         var chars = 0;
         foreach (var item in items) {
             var pair = item as IDictionary<string, object>;
             var role = Field(pair, "role");
             var text = Field(pair, "text");
-            if ((role != "user" && role != "assistant") || string.IsNullOrWhiteSpace(text) || text.Length > 2000 ||
+            if ((role != "user" && role != "assistant") || string.IsNullOrWhiteSpace(text) || text.Length > Os1ConversationMemory.MaximumTurnCharacters ||
                     text.Any(c => char.IsControl(c) && c != '\r' && c != '\n' && c != '\t')) return false;
             chars += text.Length;
-            if (chars > 16000) return false;
+            if (chars > Os1ConversationMemory.MaximumTotalCharacters) return false;
             // Each turn is rebuilt in the request item shape: assistant text becomes output_text
             // and user text becomes input_text.
             history.Add(new { type = "message", role, content = new[] { new { type = role == "assistant" ? "output_text" : "input_text", text } } });
