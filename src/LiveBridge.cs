@@ -400,7 +400,7 @@ internal sealed class LiveBridge : IDisposable {
         // a JavaScript number holds exactly.
         if (data == null || !data.TryGetValue("generation", out raw) || !(raw is int || raw is long)) return false;
         value = Convert.ToInt64(raw);
-        return value >= 0 && value <= 9007199254740991L;
+        return value >= 0 && value <= Os1CompanionMemory.MaximumGeneration;
     }
     private object CompanionState(Os1CompanionMemory.ProfileState state) {
         var profiles = companion.ListProfiles().Select(p => new { id = p.Id, displayName = p.DisplayName }).ToArray();
@@ -539,7 +539,7 @@ internal sealed class LiveBridge : IDisposable {
             var text = Field(data, "text");
             if (command == "draft") {
                 // A draft is only forwarded to the UI for confirmation; nothing is stored here.
-                if (string.IsNullOrWhiteSpace(text) || text.Length > 500 || text.Any(char.IsControl)) return;
+                if (string.IsNullOrWhiteSpace(text) || text.Length > Os1CompanionMemory.MaximumTextCharacters || text.Any(char.IsControl)) return;
                 post("companionDraft:" + json.Serialize(new { profileId = call.ProfileId, generation = call.MemoryGeneration, kind = "preference", text }));
             } else if (command == "inspect") {
                 // The call is invalidated before a privacy command acts, so it cannot write during

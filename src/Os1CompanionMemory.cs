@@ -49,7 +49,7 @@ internal sealed class Os1CompanionMemory
     internal const int MaximumEntries = 80;
     internal const int MaximumTextCharacters = 500;
     const int MaximumFileBytes = 1024 * 1024;
-    const long MaximumGeneration = 9007199254740991L; // JavaScript safe UI bound
+    internal const long MaximumGeneration = 9007199254740991L; // JavaScript safe UI bound
     static readonly object Gate = new object();
     static readonly UTF8Encoding Utf8 = new UTF8Encoding(false, true);
     readonly string folder;
@@ -663,7 +663,7 @@ internal static class Os1CompanionContext
         HashSet<string> seen = new HashSet<string>(StringComparer.Ordinal);
         // At most 80 entries are scanned, matching Os1CompanionMemory.MaximumEntries, which keeps
         // the work bounded.
-        int scan = entries == null ? 0 : Math.Min(entries.Count, 80);
+        int scan = entries == null ? 0 : Math.Min(entries.Count, Os1CompanionMemory.MaximumEntries);
         for (int i = 0; i < scan; i++)
         {
             Os1CompanionMemory.Entry entry = entries[i];
@@ -730,7 +730,7 @@ internal static class Os1CompanionContext
         if (entry == null || !entry.UserConfirmed || entry.Status != "open" ||
             !Guid.TryParse(entry.Id, out id) ||
             (entry.Kind != "preference" && entry.Kind != "event" && entry.Kind != "project") ||
-            string.IsNullOrWhiteSpace(entry.Text) || entry.Text.Length > 500 ||
+            string.IsNullOrWhiteSpace(entry.Text) || entry.Text.Length > Os1CompanionMemory.MaximumTextCharacters ||
             !IsUtc(entry.CreatedUtc) || !IsUtc(entry.UpdatedUtc))
             return false;
         foreach (char c in entry.Text)
