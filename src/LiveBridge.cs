@@ -699,7 +699,6 @@ internal sealed class LiveBridge : IDisposable {
                 : (remembered
                     ? Os1Personality.ReturningOpening
                     : Os1Personality.Opening(alreadyGreeted, afterSetup));
-            var configuration = opening;
             var context = new { requestedName = name, selectedName = call.AssistantName,
                 nameOrigin = new { nameSource = nameCatalogue ? "Namenssammlung" : "freie Modellwahl", candidateCount = nameCatalogue ? Os1NameCatalog.CountFor(voice) : 0, catalogRevision = nameCatalogue ? Os1NameCatalog.Version : null },
                 interactionStyle = style == "listen" ? "Erst einmal zuhören" : "Gemeinsam nachdenken" };
@@ -716,7 +715,7 @@ internal sealed class LiveBridge : IDisposable {
             if (!string.IsNullOrEmpty(reflectionNote)) {
                 initialItems.Add(new { role = "developer", content = new[] { new { type = "input_text", text = "Interne Gesprächsanpassung, nicht vorlesen: " + reflectionNote } } });
             }
-            initialItems.Add(new { role = "developer", content = new[] { new { type = "input_text", text = configuration } } });
+            initialItems.Add(new { role = "developer", content = new[] { new { type = "input_text", text = opening } } });
             var request = new { session = new { model = "gpt-live-1", store = false,
                 instructions = Os1Personality.InstructionsFor(voice),
                 audio = new { output = new { voice } }, truncation = new { type = "client" },
@@ -744,7 +743,7 @@ internal sealed class LiveBridge : IDisposable {
                             // the session that was just created.
                             if (call.ProfileId != null) companion.WithProfile(call.ProfileId, call.MemoryGeneration, state => true);
                             call.AnswerSent = true;
-                            post("liveAnswer:" + json.Serialize(new { id = call.Id, sdp = answerSdp, prompt = configuration,
+                            post("liveAnswer:" + json.Serialize(new { id = call.Id, sdp = answerSdp, prompt = opening,
                                 assistantName = call.AssistantName,
                                 rememberConversation = call.Profile != null && call.Profile.KeepHistory,
                                 transcript = transcript.Select(t => new { role = t.Role, text = t.Text }).ToArray() }));

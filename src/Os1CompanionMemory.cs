@@ -688,7 +688,7 @@ internal static class Os1CompanionContext
             if (supersededIds.Contains(entry.Id) || !seen.Add(entry.Id)) continue;
             eligible++;
             if (selected.Count >= MaximumEntries) continue;
-            var injected = new
+            selected.Add(new
             {
                 id = entry.Id,
                 kind = entry.Kind,
@@ -698,8 +698,7 @@ internal static class Os1CompanionContext
                 validUntilUtc = entry.ValidUntilUtc,
                 status = entry.Status,
                 userConfirmed = true
-            };
-            selected.Add(injected);
+            });
             // Each candidate is tried in the full output and dropped if it pushes the text past
             // 4,000 characters, so a later, shorter entry can still fit. The trial uses scan as
             // the omitted count, which is at least as large as the final count.

@@ -120,7 +120,7 @@ internal sealed class Os1Updater : MarshalByRefObject, IDisposable {
         await stageGate.WaitAsync(token).ConfigureAwait(false);
         string directory = null;
         try {
-            Guid id = Guid.NewGuid(); string jobId = id.ToString("N");
+            string jobId = Guid.NewGuid().ToString("N");
             directory = Path.Combine(UpdateRoot, jobId); Directory.CreateDirectory(directory);
             string package = Path.Combine(directory, "OS1.exe");
             await DownloadPackageAsync(client, release, package, token).ConfigureAwait(false);

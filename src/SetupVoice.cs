@@ -657,8 +657,7 @@ internal sealed class SetupVoice : IDisposable {
         internal string Text { get {
             if (!Welcome)
                 return Cacheable ? Scripts[Kind] : string.Format(Confirmation, Name);
-            string template = Os1Personality.SetupWelcome;
-            return template.Replace("[Name]",
+            return Os1Personality.SetupWelcome.Replace("[Name]",
                 SelfNaming ? "[Name]" : AssistantName);
         } }
         internal Cue(string kind, string name) { Kind = kind; Name = name; }

@@ -133,8 +133,7 @@ internal sealed class SetupWindow : Form {
 
     private async void Initialize(object sender, System.EventArgs args) {
         try {
-            string machineRuntime=MachineRuntime();
-            var environment = await CoreWebView2Environment.CreateAsync(machineRuntime, System.IO.Path.Combine(Program.StateFolder, "WebViewProfile"));
+            var environment = await CoreWebView2Environment.CreateAsync(MachineRuntime(), System.IO.Path.Combine(Program.StateFolder, "WebViewProfile"));
             // The window may have closed during the await, so each await is followed by this check
             // before touching the form.
             if (IsDisposed) {
