@@ -382,11 +382,11 @@ internal sealed class Os1CompanionMemory
             !(rawGeneration is int) && !(rawGeneration is long)) throw InvalidStore();
         long generation = Convert.ToInt64(rawGeneration, CultureInfo.InvariantCulture);
         if (generation < 1 || generation > MaximumGeneration) throw InvalidStore();
-        object keepObject, rememberObject;
+        object keepObject, rememberObject, entriesObject;
         if (!row.TryGetValue("KeepHistory", out keepObject) || !(keepObject is bool) ||
             !row.TryGetValue("RememberFacts", out rememberObject) || !(rememberObject is bool) ||
-            !row.TryGetValue("Entries", out rawGeneration)) throw InvalidStore();
-        IList rawEntries = rawGeneration as IList;
+            !row.TryGetValue("Entries", out entriesObject)) throw InvalidStore();
+        IList rawEntries = entriesObject as IList;
         if (rawEntries == null || rawEntries.Count > MaximumEntries) throw InvalidStore();
         ProfileState profile = new ProfileState
         {

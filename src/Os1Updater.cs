@@ -216,8 +216,8 @@ internal sealed class Os1Updater : MarshalByRefObject, IDisposable {
                     using (Stream input = await response.Content.ReadAsStreamAsync().ConfigureAwait(false)) {
                         // The manifest is read under a 64 KiB cap and a 10 second deadline linked
                         // to the caller's token.
-                        byte[] eventBytes = await ReadBoundedAsync(input, MaximumManifestSize, deadline.Token).ConfigureAwait(false);
-                        return new UTF8Encoding(false, true).GetString(eventBytes);
+                        byte[] manifestBytes = await ReadBoundedAsync(input, MaximumManifestSize, deadline.Token).ConfigureAwait(false);
+                        return new UTF8Encoding(false, true).GetString(manifestBytes);
                     }
                 }
             }
