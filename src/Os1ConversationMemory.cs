@@ -97,8 +97,8 @@ sealed class Os1ConversationMemory
             var conversation = new List<object>();
             foreach (var turn in snapshot) conversation.Add(new { role = turn.Role, text = turn.Text });
             plain = Utf8.GetBytes(Json().Serialize(new { version = 1, voice = key.Voice, user = key.User, turns = conversation }));
-            // 1 KiB of headroom is left under the 64 KiB file limit for DPAPI overhead. Line 96
-            // checks the actual ciphertext as well.
+            // 1 KiB of headroom is left under the 64 KiB file limit for DPAPI overhead. The check
+            // after Protect tests the actual ciphertext as well.
             if (plain.Length > MaximumFileBytes - 1024) return false;
             byte[] encrypted = ProtectedData.Protect(plain, key.Entropy, DataProtectionScope.CurrentUser);
             if (encrypted.Length == 0 || encrypted.Length > MaximumFileBytes) return false;
