@@ -251,27 +251,27 @@ namespace OS1
                 try { held = mutex.WaitOne(2000); }
                 catch (AbandonedMutexException) { held = true; }
                 if (!held) throw new IOException("Fleet identity is busy.");
-                try {
-            if (File.Exists(path))
-            {
-                if (new FileInfo(path).Length > 64 * 1024) throw new InvalidDataException("Fleet identity is too large.");
-                // The entropy bytes must equal those used in WriteIdentity, or Unprotect fails.
-                // Files are readable only by the same Windows user.
-                var bytes = ProtectedData.Unprotect(File.ReadAllBytes(path), Encoding.UTF8.GetBytes("OS1 fleet registration v1"), DataProtectionScope.CurrentUser);
-                var values = Json().DeserializeObject(Encoding.UTF8.GetString(bytes)) as Dictionary<string, object>;
-                Guid id;
-                // The id is normalized through Guid so comparisons elsewhere use one canonical "D"
-                // form.
-                if (values == null || !Guid.TryParse(Field(values, "installationId"), out id)) throw new InvalidDataException("Invalid fleet identity.");
-                return new Identity { InstallationId = id.ToString("D"), Token = OptionalField(values, "token") };
-            }
-            if (!create) return null;
-            {
-                var created = new Identity { InstallationId = Guid.NewGuid().ToString("D") };
-                WriteIdentity(path, created);
-                return created;
-            }
-                } finally { if (held) mutex.ReleaseMutex(); }
+                try
+                {
+                    if (File.Exists(path))
+                    {
+                        if (new FileInfo(path).Length > 64 * 1024) throw new InvalidDataException("Fleet identity is too large.");
+                        // The entropy bytes must equal those used in WriteIdentity, or Unprotect fails.
+                        // Files are readable only by the same Windows user.
+                        var bytes = ProtectedData.Unprotect(File.ReadAllBytes(path), Encoding.UTF8.GetBytes("OS1 fleet registration v1"), DataProtectionScope.CurrentUser);
+                        var values = Json().DeserializeObject(Encoding.UTF8.GetString(bytes)) as Dictionary<string, object>;
+                        Guid id;
+                        // The id is normalized through Guid so comparisons elsewhere use one canonical "D"
+                        // form.
+                        if (values == null || !Guid.TryParse(Field(values, "installationId"), out id)) throw new InvalidDataException("Invalid fleet identity.");
+                        return new Identity { InstallationId = id.ToString("D"), Token = OptionalField(values, "token") };
+                    }
+                    if (!create) return null;
+                    var created = new Identity { InstallationId = Guid.NewGuid().ToString("D") };
+                    WriteIdentity(path, created);
+                    return created;
+                }
+                finally { if (held) mutex.ReleaseMutex(); }
             }
         }
 
